@@ -1,5 +1,5 @@
 using System.Data.Common;
-using Lambda.Contract.Models;
+using Lambda.DbTools.Models;
 
 namespace Lambda.DbTools.Repositories.Base;
 

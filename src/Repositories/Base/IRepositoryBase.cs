@@ -1,5 +1,5 @@
 using System.Linq.Expressions;
-using Lambda.Contract.Models;
+using Lambda.DbTools.Models;
 using Lambda.DbTools.Models.Enum;
 
 namespace Lambda.DbTools.Repositories.Base;

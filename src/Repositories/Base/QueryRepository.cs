@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Threading.Tasks;
-using Lambda.Contract.Models;
-using Lambda.Contract.Utils;
+using Lambda.DbTools.Models;
+using Lambda.DbTools.Utils;
 using Microsoft.EntityFrameworkCore;
 
 namespace Lambda.DbTools.Repositories.Base;

@@ -4,8 +4,8 @@ using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using Lambda.Contract.Models;
-using Lambda.Contract.Utils;
+using Lambda.DbTools.Models;
+using Lambda.DbTools.Utils;
 using Lambda.DbTools.Models.Enum;
 using Microsoft.EntityFrameworkCore;
 
@@ -271,7 +271,7 @@ namespace Lambda.DbTools.Repositories.Base
                     System.Console.WriteLine("TruncateTable------- \n " + query);
                 }
                 var results = await ExecuteNonQueryAsync(query);
-                return results.ResponseStatusCode != ResponseStatusCode.Success
+                return results.ResponseStatusCode != ResponseStatusCode.Ok
                     ? await GenericResponseGenerator<bool>.Error(results.ErrorMessage)
                     : await GenericResponseGenerator<bool>.Ok(true);
             }
@@ -602,7 +602,7 @@ namespace Lambda.DbTools.Repositories.Base
                 }
 
                 var result = await query.FirstOrDefaultAsync(expression);
-                return result != null ? await GenericResponseGenerator<T>.Ok(result) : await GenericResponseGenerator<T>.NotFound();
+                return result != null ? await GenericResponseGenerator<T>.Ok(result) : await GenericResponseGenerator<T>.NotFound("");
             }
             catch (Exception exception)
             {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Threading.Tasks;
-using Lambda.Contract.Models;
+using Lambda.DbTools.Models;
 using Lambda.DbTools.Repositories.Base;
 
 namespace Lambda.DbTools.Services.Base;

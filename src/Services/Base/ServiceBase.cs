@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using Lambda.Contract.Models;
+using Lambda.DbTools.Models;
 using Lambda.DbTools.Models.Enum;
 using Lambda.DbTools.Repositories.Base;
 
