@@ -458,8 +458,6 @@ public class MySqlBulkQueryGenerator<T>
         input = input.Replace(@"{", @"{{");
         input = input.Replace(@"}", @"}}");
         input = input.Replace(@"'", @"\'");
-        input = input.Replace(@"%", @"\%");
-        input = input.Replace(@"_", @"\_");
         return input;
     }
 
