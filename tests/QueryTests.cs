@@ -147,5 +147,11 @@ public class QueryTests : DbTest
 
         var both = PredicateBuilder.True<Person>().And(p => p.BirthYear > 1990).And(p => p.Name != "b");
         Assert.Equal(3, (await People.Count(both)).ResponseData);
+
+        // The left operand runs first, so a null guard protects the member access after it.
+        var guarded = PredicateBuilder.True<Person>().And(p => p.Team != null).And(p => p.Team.Name == "x");
+        Assert.False(guarded.Compile()(new Person()));
+        var either = PredicateBuilder.False<Person>().Or(p => p.Team == null).Or(p => p.Team.Name == "x");
+        Assert.True(either.Compile()(new Person()));
     }
 }

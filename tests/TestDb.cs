@@ -23,6 +23,7 @@ public class Person
     public string Name { get; set; }
     [Column("birth_year")]
     public int BirthYear { get; set; }
+    [Column("team_id")]
     public int? TeamId { get; set; }
     public Team Team { get; set; }
 }
@@ -35,6 +36,27 @@ public class Note
     public string Text { get; set; }
 }
 
+[Table("items")]
+public class Item
+{
+    [Key, DatabaseGenerated(DatabaseGeneratedOption.Identity)]
+    public Guid Id { get; set; }
+    public decimal Price { get; set; }
+    [Column("sold_at")]
+    public DateTime? SoldAt { get; set; }
+    [NotMapped]
+    public Guid Draft { get; set; }
+}
+
+// A key that the caller sets, not the database.
+[Table("codes")]
+public class Code
+{
+    [Key]
+    public string Name { get; set; }
+    public int Uses { get; set; }
+}
+
 public class PeopleContext(string database) : DbContext
 {
     static readonly string Connection = Environment.GetEnvironmentVariable("DBTOOLS_CONNECTION")
@@ -43,6 +65,8 @@ public class PeopleContext(string database) : DbContext
     public DbSet<Team> Teams { get; set; }
     public DbSet<Person> People { get; set; }
     public DbSet<Note> Notes { get; set; }
+    public DbSet<Item> Items { get; set; }
+    public DbSet<Code> Codes { get; set; }
 
     protected override void OnConfiguring(DbContextOptionsBuilder options)
     {

@@ -17,7 +17,7 @@ public static class PredicateBuilder
             Replacement = expr2.Parameters[0]
         }.Visit(expr1.Body);
 
-        return Expression.Lambda<Func<T, bool>>(Expression.OrElse(expr2.Body, secondBody), expr2.Parameters);
+        return Expression.Lambda<Func<T, bool>>(Expression.OrElse(secondBody, expr2.Body), expr2.Parameters);
     }
     public static Expression<Func<T, bool>> And<T>(this Expression<Func<T, bool>> expr1,
         Expression<Func<T, bool>> expr2)
@@ -27,7 +27,7 @@ public static class PredicateBuilder
             Target = expr1.Parameters[0],
             Replacement = expr2.Parameters[0]
         }.Visit(expr1.Body);
-        return Expression.Lambda<Func<T, bool>>(Expression.AndAlso(expr2.Body, secondBody), expr2.Parameters);
+        return Expression.Lambda<Func<T, bool>>(Expression.AndAlso(secondBody, expr2.Body), expr2.Parameters);
     }
 }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
+using System.Globalization;
 using System.Reflection;
 using System.Text.RegularExpressions;
 
@@ -102,7 +103,7 @@ public class MySqlBulkQueryGenerator<T>
             if (!IsClass(prop) && !IsNotMapped(prop))
             {
                 var value = prop.GetValue(entity);
-                query += $" {ToSnakeCase(prop.Name)} = {TypeValue(prop, value)} ";
+                query += $" {ToSnakeCase(prop.Name)} <=> {TypeValue(prop, value)} ";
                 query += "AND";
             }
         }
@@ -118,7 +119,7 @@ public class MySqlBulkQueryGenerator<T>
 
         foreach (var prop in attributes)
         {
-            if (!IsIdentityColumn(prop) && !IsClass(prop))
+            if (!IsIdentityColumn(prop) && !IsClass(prop) && !IsNotMapped(prop))
             {
                 query += $" {ToSnakeCase(prop.Name)} = VALUES({ToSnakeCase(prop.Name)})";
                 query += ",";
@@ -133,7 +134,7 @@ public class MySqlBulkQueryGenerator<T>
     {
         foreach (var prop in attributes)
         {
-            if (IsIdentityColumn(prop))
+            if (prop.IsDefined(typeof(KeyAttribute), true))
             {
                 var value = prop.GetValue(entity);
                 return TypeValue(prop, value);
@@ -150,7 +151,7 @@ public class MySqlBulkQueryGenerator<T>
 
         foreach (var prop in attributes)
         {
-            if (!IsIdentityColumn(prop) && !IsClass(prop))
+            if (!IsIdentityColumn(prop) && !IsClass(prop) && !IsNotMapped(prop))
             {
                 var value = prop.GetValue(entity);
                 query += $" {ToSnakeCase(prop.Name)} = {TypeValue(prop, value)} ";
@@ -230,7 +231,7 @@ public class MySqlBulkQueryGenerator<T>
         var query = "";
         foreach (var prop in attributes)
         {
-            if (!(prop.PropertyType != typeof(Guid) & ignoreKey) || !IsIdentityColumn(prop))
+            if (!(prop.PropertyType != typeof(Guid) & prop.PropertyType != typeof(Guid?) & ignoreKey) || !IsIdentityColumn(prop))
             {
                 if (!IsClass(prop) && !IsNotMapped(prop))
                 {
@@ -253,20 +254,21 @@ public class MySqlBulkQueryGenerator<T>
     
     private bool IsClass(PropertyInfo property)
     {
-        if (property.PropertyType == typeof(string) ||
-            property.PropertyType == typeof(bool) ||
-            property.PropertyType == typeof(int) ||
-            property.PropertyType == typeof(long) ||
-            property.PropertyType == typeof(decimal) ||
-            property.PropertyType == typeof(double) ||
-            property.PropertyType == typeof(short) ||
-            property.PropertyType == typeof(char) ||
-            property.PropertyType == typeof(float) ||
-            property.PropertyType == typeof(bool) ||
-            property.PropertyType == typeof(Guid) ||
-            property.PropertyType == typeof(Guid?) ||
-            property.PropertyType.IsEnum ||
-            property.PropertyType == typeof(DateTime))
+        var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+        if (type == typeof(string) ||
+            type == typeof(bool) ||
+            type == typeof(int) ||
+            type == typeof(long) ||
+            type == typeof(decimal) ||
+            type == typeof(double) ||
+            type == typeof(short) ||
+            type == typeof(char) ||
+            type == typeof(float) ||
+            type == typeof(bool) ||
+            type == typeof(Guid) ||
+            type == typeof(Guid?) ||
+            type.IsEnum ||
+            type == typeof(DateTime))
         {
             return false;
         }
@@ -300,11 +302,11 @@ public class MySqlBulkQueryGenerator<T>
 
         foreach (var prop in attributes)
         {
-            if (prop.PropertyType == typeof(Guid) || prop.PropertyType == typeof(Guid?))
+            if ((prop.PropertyType == typeof(Guid) || prop.PropertyType == typeof(Guid?)) && !IsNotMapped(prop))
             {
                 var res = prop.GetValue(value);
 
-                if (ignoreKey && res == null && IsIdentityColumn(prop))
+                if (ignoreKey && (res == null || res.Equals(Guid.Empty)) && IsIdentityColumn(prop))
                 {
                     query += $"'{Guid.NewGuid()}'";
                 }
@@ -346,36 +348,38 @@ public class MySqlBulkQueryGenerator<T>
             return "NULL";
         }
 
-        if (property.PropertyType == typeof(string) ||
-            property.PropertyType == typeof(char) ||
-            property.PropertyType == typeof(Guid) ||
-            property.PropertyType == typeof(Guid?))
+        var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+
+        if (type == typeof(string) ||
+            type == typeof(char) ||
+            type == typeof(Guid) ||
+            type == typeof(Guid?))
         {
             return "'" + EscapeDoubleQuote(value.ToString()) + "'";
         }
 
-        if (property.PropertyType == typeof(int) ||
-            property.PropertyType == typeof(long) ||
-            property.PropertyType == typeof(decimal) ||
-            property.PropertyType == typeof(double) ||
-            property.PropertyType == typeof(short) ||
-            property.PropertyType == typeof(float))
+        if (type == typeof(int) ||
+            type == typeof(long) ||
+            type == typeof(decimal) ||
+            type == typeof(double) ||
+            type == typeof(short) ||
+            type == typeof(float))
         {
-            return $"{value}";
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
-        if (property.PropertyType == typeof(DateTime))
+        if (type == typeof(DateTime))
         {
-            return "'" + ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss") + "'";
+            return "'" + ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'";
         }
 
-        if (property.PropertyType == typeof(bool))
+        if (type == typeof(bool))
         {
             var mysqlValue = bool.Parse(value.ToString()) ? "TRUE" : "FALSE";
             return mysqlValue ?? "";
         }
 
-        if (property.PropertyType.IsEnum)
+        if (type.IsEnum)
         {
             if (IsEnumString(property))
             {

@@ -673,7 +673,17 @@ namespace Lambda.DbTools.Repositories.Base
             try
             {
                 var skip = size * page;
-                var result = await Context.Set<T>().Where(expression).Skip(skip).Take(size).ToListAsync();
+                // Pages follow the primary key, so they neither overlap nor miss rows.
+                var query = Context.Set<T>().Where(expression);
+                var keys = Context.Model.FindEntityType(typeof(T))?.FindPrimaryKey()?.Properties;
+                if (keys != null)
+                {
+                    var ordered = query.OrderBy(e => EF.Property<object>(e, keys[0].Name));
+                    foreach (var key in keys.Skip(1))
+                        ordered = ordered.ThenBy(e => EF.Property<object>(e, key.Name));
+                    query = ordered;
+                }
+                var result = await query.Skip(skip).Take(size).ToListAsync();
                 var paging = new PagingDto()
                 {
                     CurrentPage = page,

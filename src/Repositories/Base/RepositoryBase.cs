@@ -778,7 +778,7 @@ namespace Lambda.DbTools.Repositories.Base
                 command.CommandType = CommandType.Text;
 
                 // A command created from GetDbConnection does not open the connection itself.
-                // Opening it through Database keeps EF in control of closing it later.
+                // Opening it through Database lets EF close it below, unless it was already open.
                 await Context.Database.OpenConnectionAsync();
 
                 return await GenericResponseGenerator<int>.Ok(await command.ExecuteNonQueryAsync());
@@ -786,6 +786,10 @@ namespace Lambda.DbTools.Repositories.Base
             catch (Exception exception)
             {
                 return await GenericResponseGenerator<int>.Error(exception.Message);
+            }
+            finally
+            {
+                await Context.Database.CloseConnectionAsync();
             }
         }
     }
