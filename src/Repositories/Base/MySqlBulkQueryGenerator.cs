@@ -266,7 +266,6 @@ public class MySqlBulkQueryGenerator<T>
             type == typeof(float) ||
             type == typeof(bool) ||
             type == typeof(Guid) ||
-            type == typeof(Guid?) ||
             type.IsEnum ||
             type == typeof(DateTime))
         {
@@ -352,8 +351,7 @@ public class MySqlBulkQueryGenerator<T>
 
         if (type == typeof(string) ||
             type == typeof(char) ||
-            type == typeof(Guid) ||
-            type == typeof(Guid?))
+            type == typeof(Guid))
         {
             return "'" + EscapeDoubleQuote(value.ToString()) + "'";
         }
