@@ -38,8 +38,7 @@ public class MySqlBulkQueryGenerator<T>
         }
 
         var properties = type.GetProperties();
-        var query =
-            "";
+        var query = "";
         for (int index = 0; index < entities.Count; index++)
         {
             var item = entities[index];
@@ -70,12 +69,12 @@ public class MySqlBulkQueryGenerator<T>
 
     #region Private Query Generator
 
-    private string DeleteIdWithKey(PropertyInfo[] proprieties, List<T> entities)
+    private string DeleteIdWithKey(PropertyInfo[] properties, List<T> entities)
     {
         var query = "";
         foreach (var entity in entities)
         {
-            foreach (var property in proprieties)
+            foreach (var property in properties)
             {
                 foreach (var attribute in property.GetCustomAttributes(true))
                 {
@@ -95,10 +94,10 @@ public class MySqlBulkQueryGenerator<T>
         return query;
     }
 
-    private string DeleteIdWithoutKey(PropertyInfo[] proprieties, T entity)
+    private string DeleteIdWithoutKey(PropertyInfo[] properties, T entity)
     {
         var query = "";
-        foreach (var prop in proprieties)
+        foreach (var prop in properties)
         {
             if (!IsClass(prop) && !IsNotMapped(prop))
             {
@@ -112,12 +111,11 @@ public class MySqlBulkQueryGenerator<T>
         return query;
     }
 
-    private string GetUpdateColumn(PropertyInfo[] attributes)
+    private string GetUpdateColumn(PropertyInfo[] properties)
     {
-        List<string> columns = new();
         var query = "";
 
-        foreach (var prop in attributes)
+        foreach (var prop in properties)
         {
             if (!IsIdentityColumn(prop) && !IsClass(prop) && !IsNotMapped(prop))
             {
@@ -130,9 +128,9 @@ public class MySqlBulkQueryGenerator<T>
         return query;
     }
 
-    private string GetKeyValue(PropertyInfo[] attributes, T entity)
+    private string GetKeyValue(PropertyInfo[] properties, T entity)
     {
-        foreach (var prop in attributes)
+        foreach (var prop in properties)
         {
             if (prop.IsDefined(typeof(KeyAttribute), true))
             {
@@ -144,12 +142,11 @@ public class MySqlBulkQueryGenerator<T>
         return "";
     }
 
-    private string UpdateColumnValues(PropertyInfo[] attributes, T entity)
+    private string UpdateColumnValues(PropertyInfo[] properties, T entity)
     {
-        List<string> columns = new();
         var query = "  ";
 
-        foreach (var prop in attributes)
+        foreach (var prop in properties)
         {
             if (!IsIdentityColumn(prop) && !IsClass(prop) && !IsNotMapped(prop))
             {
@@ -225,11 +222,10 @@ public class MySqlBulkQueryGenerator<T>
 
     #region BulkInsert
 
-    private string GetEntityColumn(PropertyInfo[] attributes, bool ignoreKey)
+    private string GetEntityColumn(PropertyInfo[] properties, bool ignoreKey)
     {
-        List<string> columns = new();
         var query = "";
-        foreach (var prop in attributes)
+        foreach (var prop in properties)
         {
             if (!(prop.PropertyType != typeof(Guid) & prop.PropertyType != typeof(Guid?) & ignoreKey) || !IsIdentityColumn(prop))
             {
@@ -264,7 +260,6 @@ public class MySqlBulkQueryGenerator<T>
             type == typeof(short) ||
             type == typeof(char) ||
             type == typeof(float) ||
-            type == typeof(bool) ||
             type == typeof(Guid) ||
             type.IsEnum ||
             type == typeof(DateTime))
@@ -279,9 +274,9 @@ public class MySqlBulkQueryGenerator<T>
     {
         foreach (var item in property.GetCustomAttributes(true))
         {
-            if (item is DatabaseGeneratedAttribute DatabaseGeneratedAttribute)
+            if (item is DatabaseGeneratedAttribute databaseGenerated)
             {
-                if (DatabaseGeneratedAttribute.DatabaseGeneratedOption ==
+                if (databaseGenerated.DatabaseGeneratedOption ==
                     DatabaseGeneratedOption.Identity)
                 {
                     return true;
@@ -293,25 +288,23 @@ public class MySqlBulkQueryGenerator<T>
     }
 
     //Ex: '1',3,'NameValue'
-    private string GetEntityValue(PropertyInfo[] attributes, T value, bool ignoreKey)
+    private string GetEntityValue(PropertyInfo[] properties, T entity, bool ignoreKey)
     {
-        List<object> columns = new();
-
         var query = "";
 
-        foreach (var prop in attributes)
+        foreach (var prop in properties)
         {
             if ((prop.PropertyType == typeof(Guid) || prop.PropertyType == typeof(Guid?)) && !IsNotMapped(prop))
             {
-                var res = prop.GetValue(value);
+                var value = prop.GetValue(entity);
 
-                if (ignoreKey && (res == null || res.Equals(Guid.Empty)) && IsIdentityColumn(prop))
+                if (ignoreKey && (value == null || value.Equals(Guid.Empty)) && IsIdentityColumn(prop))
                 {
                     query += $"'{Guid.NewGuid()}'";
                 }
                 else
                 {
-                    query += " " + TypeValue(prop, res) + " ";
+                    query += " " + TypeValue(prop, value) + " ";
                 }
             }
             else
@@ -326,9 +319,9 @@ public class MySqlBulkQueryGenerator<T>
                     continue;
                 }
 
-                var res = prop.GetValue(value);
+                var value = prop.GetValue(entity);
 
-                query += " " + TypeValue(prop, res) + " ";
+                query += " " + TypeValue(prop, value) + " ";
             }
 
             query += ",";
@@ -353,7 +346,7 @@ public class MySqlBulkQueryGenerator<T>
             type == typeof(char) ||
             type == typeof(Guid))
         {
-            return "'" + EscapeDoubleQuote(value.ToString()) + "'";
+            return "'" + EscapeString(value.ToString()) + "'";
         }
 
         if (type == typeof(int) ||
@@ -373,16 +366,14 @@ public class MySqlBulkQueryGenerator<T>
 
         if (type == typeof(bool))
         {
-            var mysqlValue = bool.Parse(value.ToString()) ? "TRUE" : "FALSE";
-            return mysqlValue ?? "";
+            return (bool)value ? "TRUE" : "FALSE";
         }
 
         if (type.IsEnum)
         {
             if (IsEnumString(property))
             {
-                var strEnum = value.ToString();
-                return "'" + strEnum + "'";
+                return "'" + value + "'";
             }
 
             var convertNumberValue = Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType()));
@@ -400,7 +391,7 @@ public class MySqlBulkQueryGenerator<T>
         {
             foreach (var custom in prop.GetCustomAttributes(true))
             {
-                if (custom is KeyAttribute keyAttribute)
+                if (custom is KeyAttribute)
                 {
                     return true;
                 }
@@ -428,7 +419,7 @@ public class MySqlBulkQueryGenerator<T>
     {
         foreach (var custom in property.GetCustomAttributes(true))
         {
-            if (custom is NotMappedAttribute notMappedAttribute)
+            if (custom is NotMappedAttribute)
             {
                 return true;
             }
@@ -443,7 +434,7 @@ public class MySqlBulkQueryGenerator<T>
         {
             foreach (var custom in prop.GetCustomAttributes(true))
             {
-                if (custom is KeyAttribute keyAttribute)
+                if (custom is KeyAttribute)
                 {
                     return ToSnakeCase(prop.Name);
                 }
@@ -453,7 +444,7 @@ public class MySqlBulkQueryGenerator<T>
         return "";
     }
 
-    private string EscapeDoubleQuote(string input)
+    private string EscapeString(string input)
     {
         input = input.Replace(@"\", @"\\");
         input = input.Replace(@"""", @"\""");
