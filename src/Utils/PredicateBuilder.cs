@@ -11,23 +11,23 @@ public static class PredicateBuilder
     public static Expression<Func<T, bool>> Or<T>(this Expression<Func<T, bool>> expr1,
         Expression<Func<T, bool>> expr2)
     {
-        var secondBody = new ParameterReplaceVisitor()
+        var firstBody = new ParameterReplaceVisitor()
         {
             Target = expr1.Parameters[0],
             Replacement = expr2.Parameters[0]
         }.Visit(expr1.Body);
 
-        return Expression.Lambda<Func<T, bool>>(Expression.OrElse(secondBody, expr2.Body), expr2.Parameters);
+        return Expression.Lambda<Func<T, bool>>(Expression.OrElse(firstBody, expr2.Body), expr2.Parameters);
     }
     public static Expression<Func<T, bool>> And<T>(this Expression<Func<T, bool>> expr1,
         Expression<Func<T, bool>> expr2)
     {
-        var secondBody = new ParameterReplaceVisitor()
+        var firstBody = new ParameterReplaceVisitor()
         {
             Target = expr1.Parameters[0],
             Replacement = expr2.Parameters[0]
         }.Visit(expr1.Body);
-        return Expression.Lambda<Func<T, bool>>(Expression.AndAlso(secondBody, expr2.Body), expr2.Parameters);
+        return Expression.Lambda<Func<T, bool>>(Expression.AndAlso(firstBody, expr2.Body), expr2.Parameters);
     }
 }
 

@@ -45,7 +45,7 @@ namespace Lambda.DbTools.Repositories.Base
             }
             catch (Exception exception)
             {
-                ((DbContext)Context).Entry(entity).State = EntityState.Detached;
+                Context.Entry(entity).State = EntityState.Detached;
                 // EF wraps database errors, so the inner exception usually carries the provider's
                 // message. The outer message is used only when there is no inner one.
                 return await GenericResponseGenerator<T>.Error(
@@ -65,7 +65,7 @@ namespace Lambda.DbTools.Repositories.Base
             }
             catch (Exception exception)
             {
-                ((DbContext)Context).Entry(entity).State = EntityState.Detached;
+                Context.Entry(entity).State = EntityState.Detached;
                 return await GenericResponseGenerator<T>.Error(
                     exception.InnerException == null ? exception.Message : exception.InnerException?.Message);
             }
@@ -81,7 +81,7 @@ namespace Lambda.DbTools.Repositories.Base
             }
             catch (Exception exception)
             {
-                ((DbContext)Context).Entry(entity).State = EntityState.Detached;
+                Context.Entry(entity).State = EntityState.Detached;
                 return await GenericResponseGenerator<bool>.Error(
                     exception.InnerException == null ? exception.Message : exception.InnerException?.Message);
             }
@@ -105,7 +105,7 @@ namespace Lambda.DbTools.Repositories.Base
                 if (entities != null)
                     foreach (var entity in entities)
                     {
-                        ((DbContext)Context).Entry(entity).State = EntityState.Detached;
+                        Context.Entry(entity).State = EntityState.Detached;
                     }
 
                 return await GenericResponseGenerator<bool>.Error(exception.Message);
@@ -127,7 +127,7 @@ namespace Lambda.DbTools.Repositories.Base
                 if (entities != null)
                     foreach (var entity in entities)
                     {
-                        ((DbContext)Context).Entry(entity).State = EntityState.Detached;
+                        Context.Entry(entity).State = EntityState.Detached;
                     }
 
                 return await GenericResponseGenerator<bool>.Error(exception.Message);
@@ -149,7 +149,7 @@ namespace Lambda.DbTools.Repositories.Base
                 if (entities != null)
                     foreach (var entity in entities)
                     {
-                        ((DbContext)Context).Entry(entity).State = EntityState.Detached;
+                        Context.Entry(entity).State = EntityState.Detached;
                     }
 
                 return await GenericResponseGenerator<bool>.Error(exception.Message);
@@ -176,7 +176,7 @@ namespace Lambda.DbTools.Repositories.Base
             {
                 foreach (var entity in entities)
                 {
-                    ((DbContext)Context).Entry(entity).State = EntityState.Detached;
+                    Context.Entry(entity).State = EntityState.Detached;
                 }
 
                 return await GenericResponseGenerator<bool>.Error(exception.Message);
@@ -294,9 +294,7 @@ namespace Lambda.DbTools.Repositories.Base
                 if (entities == null || entities.Count == 0) return "";
 
                 var queryGenerator = new MySqlBulkQueryGenerator<T>();
-                var query = queryGenerator.InsertQuery(typeof(T), entities);
-
-                return query;
+                return queryGenerator.InsertQuery(typeof(T), entities);
             }
             catch (Exception e)
             {
@@ -311,9 +309,7 @@ namespace Lambda.DbTools.Repositories.Base
                 if (entities == null || entities.Count == 0) return "";
 
                 var queryGenerator = new MySqlBulkQueryGenerator<T>();
-                var query = queryGenerator.UpdateQuery(typeof(T), entities);
-
-                return query;
+                return queryGenerator.UpdateQuery(typeof(T), entities);
             }
             catch (Exception e)
             {
@@ -328,9 +324,7 @@ namespace Lambda.DbTools.Repositories.Base
                 if (entities == null || entities.Count == 0) return "";
 
                 var queryGenerator = new MySqlBulkQueryGenerator<T>();
-                var query = queryGenerator.DeleteQuery(typeof(T), entities);
-
-                return query;
+                return queryGenerator.DeleteQuery(typeof(T), entities);
             }
             catch (Exception e)
             {
@@ -403,7 +397,7 @@ namespace Lambda.DbTools.Repositories.Base
                 {
                     // A supplied totalCount is trusted as given. Otherwise the count runs on the
                     // bare set with the same filter, so includes and ordering do not affect it.
-                    var totalRow = 0;
+                    int totalRow;
                     if (totalCount != null)
                         totalRow = totalCount.Value;
                     else if (expression != null)
@@ -473,12 +467,12 @@ namespace Lambda.DbTools.Repositories.Base
                 // non-empty array replaces them.
                 if (stringIncludes != null)
                     if (includes == null || includes.Length == 0)
-                        foreach (var include1 in stringIncludes)
-                            query = query.Include(include1);
+                        foreach (var includePath in stringIncludes)
+                            query = query.Include(includePath);
 
                 if (includes != null)
-                    foreach (var include2 in includes)
-                        query = query.Include(include2);
+                    foreach (var includeExpression in includes)
+                        query = query.Include(includeExpression);
 
                 // The single include is applied in addition to the array.
                 if (include != null)
@@ -577,12 +571,12 @@ namespace Lambda.DbTools.Repositories.Base
                 // string includes.
                 if (stringIncludes != null)
                     if (includes == null || includes.Length == 0)
-                        foreach (var include1 in stringIncludes)
-                            query = query.Include(include1);
+                        foreach (var includePath in stringIncludes)
+                            query = query.Include(includePath);
 
                 if (includes != null)
-                    foreach (var include2 in includes)
-                        query = query.Include(include2);
+                    foreach (var includeExpression in includes)
+                        query = query.Include(includeExpression);
 
 
                 if (include != null)
